@@ -26,6 +26,7 @@ internal static class Launcher
     private static string SetKey(string txt, string section, string key, string value)
     {
         string[] lines = Regex.Split(txt, "\\r?\\n");
+        if (lines[lines.Length - 1] == "") Array.Resize(ref lines, lines.Length - 1);   // text's final newline ends a line, not one more
         StringBuilder o = new StringBuilder();
         bool root = section == "";
         bool inSec = root;

@@ -45,6 +45,17 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void RelaunchLeavesConfiguredFileAsItIs()
+    {
+        string first = Launch().output, written = File.ReadAllText(Cfg);
+        string second = Launch().output;
+        Assert.Equal(written, File.ReadAllText(Cfg));
+        Assert.Single(Directory.GetFiles(Dir));
+        Assert.Contains(Key, first);
+        Assert.Contains(Key, second);
+    }
+
+    [Fact]
     public void MovesPublicServerConfigToHelpdeskAndKeepsBackup()
     {
         const string old = "rendezvous_server = 'rs-ny.rustdesk.com:21116'\nnat_type = 1\n\n[options]\nenable-lan-discovery = 'N'\n";
