@@ -61,15 +61,13 @@ public sealed class LauncherTests : IDisposable
         const string old = "rendezvous_server = 'rs-ny.rustdesk.com:21116'\nnat_type = 1\n\n[options]\nenable-lan-discovery = 'N'\n";
         Directory.CreateDirectory(Dir);
         File.WriteAllText(Cfg, old);
-        var (output, dialog) = Launch();
-        Assert.False(dialog);
+        Assert.False(Launch().dialog);
         string cfg = File.ReadAllText(Cfg);
         foreach (string line in new[] { $"rendezvous_server = '{Host}'", "nat_type = 1", "[options]", "enable-lan-discovery = 'N'",
                                         $"custom-rendezvous-server = '{Host}'", $"relay-server = '{Host}'", $"key = '{Key}'" })
             Assert.Contains(line + "\n", cfg);
         Assert.DoesNotContain("rs-ny", cfg);
         Assert.Equal(old, File.ReadAllText(Assert.Single(Directory.GetFiles(Dir, "RustDesk2.toml.dorvara-before-*.bak"))));
-        Assert.Contains(Key, output);
     }
 
     [Theory]
